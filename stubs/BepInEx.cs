@@ -31,9 +31,8 @@ namespace BepInEx
         public static readonly Encoding UTF8NoBom = new UTF8Encoding(false);
     }
 
-    public class PluginInfo(BepInPlugin metadata, BaseUnityPlugin instance)
+    public class PluginInfo(BaseUnityPlugin instance)
     {
-        public BepInPlugin Metadata { get; } = metadata;
         public BaseUnityPlugin Instance { get; } = instance;
     }
 
@@ -68,7 +67,7 @@ namespace BepInEx.Bootstrap
                 BepInPlugin? metadata = type.GetCustomAttribute<BepInPlugin>();
                 if (metadata == null || type.IsAbstract) continue;
                 var plugin = (BaseUnityPlugin)Activator.CreateInstance(type)!;
-                PluginInfos[metadata.GUID] = new PluginInfo(metadata, plugin);
+                PluginInfos[metadata.GUID] = new PluginInfo(plugin);
                 manager.Attach(plugin);
             }
         }

@@ -370,7 +370,7 @@ public static class Shader
 public class Material : Object
 {
     readonly Dictionary<int, object?> properties = [];
-    public readonly HashSet<string> keywords = [];
+    readonly HashSet<string> keywords = [];
 
     // The host makes its materials by name with their properties.
     public Material(string name, params (string property, object? value)[] properties)
@@ -465,13 +465,11 @@ public static class Graphics
     public static void Blit(Texture source, RenderTexture destination) => destination.gpuPixels = (Color32[])source.gpuPixels.Clone();
 }
 
-public enum ForceMode { Force, VelocityChange }
+public enum ForceMode { VelocityChange }
 
 public class Rigidbody : Component
 {
     public Vector3 velocity;
-    public float mass = 1f;
 
-    public void AddForce(Vector3 force, ForceMode mode) =>
-        velocity += mode == ForceMode.VelocityChange ? force : force * (Time.deltaTime / mass);
+    public void AddForce(Vector3 force, ForceMode mode) => velocity += force;
 }

@@ -231,26 +231,21 @@ public class BaseAI : MonoBehaviour
     public System.TimeSpan GetTimeSinceSpawned() => System.TimeSpan.FromSeconds(Time.time - m_spawnTime);
     public void StopMoving() => m_character.m_moveDir = Vector3.zero;
 
-    // Steers toward the point, walking or running; true once within dist.
+    // Steps toward the point, walking or running; true within dist.
     protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         Vector3 offset = point - transform.position;
         offset.y = 0f;
-        if (offset.sqrMagnitude <= dist * dist)
-        {
-            StopMoving();
-            return true;
-        }
         m_character.m_moveDir = offset.normalized;
         m_character.m_run = run;
-        return false;
+        return offset.sqrMagnitude <= dist * dist;
     }
 
-    // Walks straight at go.
+    // Walks straight at go, stopping near it.
     private protected void Follow(GameObject go, float dt)
     {
         float distance = Utils.DistanceXZ(go.transform.position, transform.position);
-        MoveTo(dt, go.transform.position, 3f, distance > 10f);
+        if (MoveTo(dt, go.transform.position, 3f, distance > 10f)) StopMoving();
     }
 }
 

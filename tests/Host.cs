@@ -42,7 +42,7 @@ internal static class Host
             text[(body.Index + body.Length)..]);
     }
 
-    static string Capture(Action action)
+    public static string Capture(Action action)
     {
         TextWriter before = System.Console.Out;
         var printed = new StringWriter();
