@@ -58,7 +58,7 @@ public class Object
             map[component] = twin;
         }
         foreach (Transform child in original.transform.children)
-            CopyHierarchy(child.gameObject, map);
+            CopyHierarchy(child.gameObject, map).active = child.gameObject.active;
         return copy;
     }
 
@@ -133,7 +133,7 @@ public class GameObject : Object
     {
         active = value;
         if (value)
-            foreach (MonoBehaviour behaviour in components.OfType<MonoBehaviour>().ToList()) behaviour.Wake();
+            foreach (MonoBehaviour behaviour in GetComponentsInChildren<MonoBehaviour>(false)) behaviour.Wake();
     }
 
     public T AddComponent<T>() where T : Component, new() => (T)Attach(new T());

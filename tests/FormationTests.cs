@@ -53,7 +53,7 @@ public class FormationTests
         var world = Host.Start(folder, out _);
         string file = Path.Combine(folder, "Zalvirio.SpiritAnimism.Formations.cfg");
 
-        File.WriteAllText(file, "[Leader]\nSlot1 = 0, 1\n[Pair]\nSlot1 = Dragon, 1, 1\nSlot2 = 1\nSlot3 = a, b\nSlot4 = Bear, 0, -4\n");
+        Host.Rewrite(file, "[Leader]\nSlot1 = 0, 1\n[Pair]\nSlot1 = Dragon, 1, 1\nSlot2 = 1\nSlot3 = a, b\nSlot4 = Bear, 0, -4\n");
         string printed = world.Play("wait 1.2");
         Assert.Contains("Formations file line 1: Leader is built in and cannot be redefined", printed);
         Assert.Contains("Formations file line 4: unknown kind Dragon; use Bear, Boar, Moose or Wolf", printed);

@@ -38,8 +38,16 @@ internal static class Host
     {
         string text = File.ReadAllText(path);
         Match body = Regex.Match(text, $@"\[{section}\][^\[]*");
-        File.WriteAllText(path, text[..body.Index] + Regex.Replace(body.Value, $@"(?m)^{key} = .*$", $"{key} = {value}") +
+        Rewrite(path, text[..body.Index] + Regex.Replace(body.Value, $@"(?m)^{key} = .*$", $"{key} = {value}") +
             text[(body.Index + body.Length)..]);
+    }
+
+    /// Writes the file as a player would, a moment after the game last did, so
+    /// that its write time changes.
+    public static void Rewrite(string path, string text)
+    {
+        System.Threading.Thread.Sleep(50);
+        File.WriteAllText(path, text);
     }
 
     public static string Capture(Action action)
