@@ -18,7 +18,7 @@ namespace SpiritAnimism.Example;
 /// followed by at least one frame.
 public sealed class World
 {
-    public const float FrameSeconds = 0.02f;
+    const float FrameSeconds = 0.02f;
     public const string PlayerName = "Astrid";
     static readonly (string Kind, string Wild, string Token, float Radius)[] Kinds =
         [("Bear", "Bjorn", "$enemy_bjorn", 0.6f), ("Boar", "Boar", "$enemy_boar", 0.4f),
@@ -125,7 +125,7 @@ public sealed class World
         return player;
     }
 
-    public static void Frames(int count)
+    static void Frames(int count)
     {
         for (int i = 0; i < count; i++)
             Engine.Frame(FrameSeconds);
