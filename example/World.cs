@@ -192,9 +192,10 @@ public sealed class World
         Player.transform.position = to;
     }
 
-    static Player Named(string name) =>
-        Character.GetAllCharacters().OfType<Player>().FirstOrDefault(p => p.GetPlayerName() == name)
-        ?? throw new KeyNotFoundException($"no player {name}");
+    static Player? Find(string name) =>
+        Character.GetAllCharacters().OfType<Player>().FirstOrDefault(p => p.GetPlayerName() == name);
+
+    static Player Named(string name) => Find(name) ?? throw new KeyNotFoundException($"no player {name}");
 
     static List<Character> Summons() =>
         Character.GetAllCharacters().Where(c => c.name.Contains("_spiritcaller", StringComparison.Ordinal)).ToList();
@@ -211,7 +212,7 @@ public sealed class World
     void Other(string caller, string kind, string look, string formation)
     {
         string wild = Kinds.First(k => k.Kind.Equals(kind, StringComparison.OrdinalIgnoreCase)).Wild;
-        Player? owner = Character.GetAllCharacters().OfType<Player>().FirstOrDefault(p => p.GetPlayerName() == caller);
+        Player? owner = Find(caller);
         Transform near = (owner ?? Player).transform;
         GameObject summon = Object.Instantiate(ZNetScene.instance!.GetPrefab(wild + "_spiritcaller")!,
             near.position - Vector3.Cross(Vector3.up, near.forward) * 3f, Quaternion.identity);
