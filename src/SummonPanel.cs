@@ -137,33 +137,33 @@ internal static class SummonPanel
     // Reuse the game's own font rather than shipping another one.
     private static bool PickFont()
     {
-        TMP_FontAsset? averia = null;
+        TMP_FontAsset? font = null;
         foreach (var asset in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
         {
             if (asset.name != PreferredFont)
                 continue;
-            averia = asset;
+            font = asset;
             break;
         }
 
-        averia ??= TMP_Settings.defaultFontAsset;
-        if (averia == null)
+        font ??= TMP_Settings.defaultFontAsset;
+        if (font == null)
         {
-            var physical = Hud.instance.m_rootObject.GetComponentInChildren<TMP_Text>(true);
-            if (physical != null)
-                averia = physical.font;
+            var hudText = Hud.instance.m_rootObject.GetComponentInChildren<TMP_Text>(true);
+            if (hudText != null)
+                font = hudText.font;
         }
 
-        if (averia == null)
+        if (font == null)
         {
             _fontMissing = true;
             Plugin.Log.LogWarning("No font found for the summon panel; it stays off this session");
             return false;
         }
 
-        _font = averia;
-        _fontMaterial = averia.material;
-        Plugin.Log.LogInfo("Summon panel font: " + averia.name);
+        _font = font;
+        _fontMaterial = font.material;
+        Plugin.Log.LogInfo("Summon panel font: " + font.name);
         return true;
     }
 
