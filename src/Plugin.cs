@@ -65,11 +65,11 @@ public class Plugin : BaseUnityPlugin
             type.Tint = Config.Bind(type.Name, "Tint", (Color)defaultTint,
                 first ? "Body colour of the Spirit look, glow colour of the Natural look. Hex RRGGBBAA; alpha is ignored." : "");
             type.Glow = Config.Bind(type.Name, "Glow", 0.3f, new ConfigDescription(
-                first ? "Body glow strength of the Natural look. 0 = plain wild animal." : "", new AcceptableValueRange<float>(0f, 5f)));
+                first ? "Body glow strength of the Natural look. 0 = plain wild animal." : "", new AcceptableValueRange<float>(0f, LookSpec.MaxGlow)));
             if (type.HasEyeMask)
             {
                 type.EyeGlow = Config.Bind(type.Name, "EyeGlow", 0f, new ConfigDescription(
-                    "Eye glow strength of the Natural look, drawn from the moose's own eye mask. Combine with Glow: body only, eyes only, or both at their own strengths.", new AcceptableValueRange<float>(0f, 5f)));
+                    "Eye glow strength of the Natural look, drawn from the moose's own eye mask. Combine with Glow: body only, eyes only, or both at their own strengths.", new AcceptableValueRange<float>(0f, LookSpec.MaxGlow)));
             }
         }
     }
