@@ -146,7 +146,7 @@ internal sealed class CustomFormation : Formation
             foreach (Slot slot in Slots)
                 if (slot.Forward <= gap)
                     foremost = Mathf.Max(foremost, Mathf.Sqrt(slot.Right * slot.Right + slot.Forward * slot.Forward));
-            float clear = Mathf.Max(distance, foremost + Mathf.Max(3f, gap));
+            float clear = Mathf.Max(distance, foremost + Mathf.Max(RowSpacing, gap));
             slots.AddRange(Leader.Layout(count - slots.Count, clear, gap));
         }
         return slots;
